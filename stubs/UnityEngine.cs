@@ -43,7 +43,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => _id;
     }
@@ -125,12 +124,11 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { }
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public enum LightType { Point }
 
-    public class Light : Behaviour
+    public class Light : Component
     {
         public LightType type;
         public Color color;
@@ -182,7 +180,7 @@ namespace UnityEngine
         }
     }
 
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Trigger = 9 }
 
     public class AnimatorControllerParameter
     {
@@ -199,7 +197,7 @@ namespace UnityEngine
     /// A trigger that the animator has enters a state tagged with the trigger's name for the
     /// trigger's length; a trigger it lacks does nothing. There are no transitions.
     /// </summary>
-    public class Animator : Behaviour
+    public class Animator : Component
     {
         private readonly Dictionary<string, float> _triggers = new Dictionary<string, float>();
         private int _stateTag;
