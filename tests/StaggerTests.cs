@@ -100,7 +100,7 @@ namespace ParryBosses.Tests
         {
             Run("boss Eikthyr 0 0", "parry Eikthyr", "wait 0.5", "destroy Eikthyr", "wait 5.1");
             var states = (IDictionary)typeof(BossRegistry).GetField("States", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-            Assert.Equal(0, states.Count);
+            Assert.Empty(states);
             Assert.Empty(Lines("[僵直验证 +0.60s]"));
         }
 
