@@ -63,7 +63,8 @@ namespace ParryBosses
                     continue;
                 }
                 // The block covers all of the renderer's materials; its tint starts from the first one's colour.
-                Material first = r.sharedMaterials.Length > 0 ? r.sharedMaterials[0] : null;
+                Material[] shared = r.sharedMaterials;
+                Material first = shared.Length > 0 ? shared[0] : null;
                 Color from = first != null && first.HasProperty("_Color") ? first.GetColor("_Color") : Color.white;
                 f.Block.SetColor("_Color", Color.Lerp(from, FlashColor, pulse));
                 if (f.EmissiveCount > 0) f.Block.SetColor("_EmissionColor", glow);
