@@ -40,7 +40,7 @@ namespace ParryBosses.Example
             foreach (string t in triggers)
             {
                 string[] parts = t.Split(':');
-                animator.AddTrigger(parts[0], float.Parse(parts[1], CultureInfo.InvariantCulture));
+                animator.AddTrigger(parts[0], Number(parts[1]));
             }
             go.AddComponent<ZSyncAnimation>();
             var material = new Material(name + "_body");

@@ -107,7 +107,7 @@ namespace BepInEx.Configuration
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
-        private static string Write(object value) => Convert.ToString(value, CultureInfo.InvariantCulture);
+        internal static string Write(object value) => Convert.ToString(value, CultureInfo.InvariantCulture);
 
         private void Save()
         {
@@ -186,7 +186,7 @@ namespace BepInEx.Configuration
         public override object Clamp(object value) =>
             _min.CompareTo(value) > 0 ? _min : _max.CompareTo(value) < 0 ? _max : value;
 
-        public override string ToString() => $"Acceptable value range: From {Convert.ToString(_min, CultureInfo.InvariantCulture)} to {Convert.ToString(_max, CultureInfo.InvariantCulture)}";
+        public override string ToString() => $"Acceptable value range: From {ConfigFile.Write(_min)} to {ConfigFile.Write(_max)}";
     }
 
     public struct KeyboardShortcut
