@@ -205,7 +205,7 @@ namespace ParryBosses
                 ShowFloatingText(c, CfgFloatingTextString.Value);
 
             if (CfgHudOnStagger.Value)
-                Hud($"{c.m_name} 进入僵直 {dur:0.0}s — 此时受 {2} 倍伤害", MessageHud.MessageType.TopLeft);
+                Hud($"{c.m_name} 进入僵直 {dur:0.0}s — 此时受 2 倍伤害", MessageHud.MessageType.TopLeft);
 
             ScheduleProbe(c, 0.15f, "+0.15s");
             ScheduleProbe(c, 0.6f, "+0.60s");
