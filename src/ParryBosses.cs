@@ -257,8 +257,7 @@ namespace ParryBosses
                 // With worldPositionStays false, the light's localPosition below is taken relative
                 // to the character.
                 go.transform.SetParent(c.transform, false);
-                Vector3 local = c.GetCenterPoint() - c.transform.position;
-                go.transform.localPosition = local;
+                go.transform.localPosition = c.GetCenterPoint() - c.transform.position;
                 var light = go.AddComponent<Light>();
                 light.type = LightType.Point;
                 light.color = new Color(1f, 0.72f, 0.25f);
